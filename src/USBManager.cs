@@ -240,12 +240,9 @@ namespace CrimpControlSoftware
                 return (-1);
             }
             int index = -1;
-            int virind = 0;
             for (int i = 0; i < (int)numDevices; i++)
             {
-                // The type test reads element virind, which stays 0, so only the first listed
-                // device's type is checked for every i.
-                if (ftdiDeviceList[i].Description != "Valdetra USB Key" && ftdiDeviceList[virind].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (ftdiDeviceList[i].Description != "Valdetra USB Key" && ftdiDeviceList[i].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     index = i;
                 }
