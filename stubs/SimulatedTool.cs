@@ -56,7 +56,7 @@ namespace CrimpToolSimulator
                 { "selfpowered", "False" },
                 { "remotewakeup", "False" },
                 { "pulldown", "False" },
-                { "cbus", "10,10,10,10,1" },
+                { "cbus", "2,3,1,0,4" },
             };
         }
 
