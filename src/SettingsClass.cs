@@ -84,7 +84,7 @@ namespace CrimpControlSoftware {
 
         /// <summary>
         /// Parses the fixed-width record. Every field is read at a fixed offset, so the string must
-        /// be at least 96 characters long or Substring throws. Non-digit characters inside a
+        /// be at least 95 characters long or Substring throws. Non-digit characters inside a
         /// numeric field make Convert throw.
         /// </summary>
         public static SettingsClass SettingsFromString(string deviceFlash) {
@@ -136,7 +136,7 @@ namespace CrimpControlSoftware {
             device.Detect_law_A         = Convert.ToInt32(deviceFlash.Substring(87, 4)).ToString("0");
             device.Detect_law_B         = Convert.ToInt32(deviceFlash.Substring(91, 4)).ToString("0");
 
-            device.Text = deviceFlash.Substring(95, deviceFlash.Length - 96);
+            device.Text = deviceFlash.Substring(95, deviceFlash.Length - 95);
 
             return device;
         }

@@ -318,6 +318,7 @@ namespace CrimpControlSoftware
                     ftStatus = myFtdiDevice.GetDescription(out description);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
+                        myFtdiDevice.Close();
                         return ("Failed to get device list (error " + ftStatus.ToString() + ")");
                     }
                     myFtdiDevice.Close();
@@ -597,10 +598,9 @@ namespace CrimpControlSoftware
             settingsDoc.Detect_law_A = Convert.ToInt32(deviceFlash.Substring(87, 4)).ToString("0");
             settingsDoc.Detect_law_B = Convert.ToInt32(deviceFlash.Substring(91, 4)).ToString("0");
 
-            // The text field starts at character 95, and its last character is dropped (Length -
-            // 96). With the 127 characters requested by DeviceRead, this gives 31 characters,
-            // while SettingsToDevice pads the text to 32.
-            settingsDoc.Text = deviceFlash.Substring(95, deviceFlash.Length - 96);
+            // The text field runs from character 95 to the end. With the 127 characters requested
+            // by DeviceRead, this gives the 32 characters that SettingsToDevice pads the text to.
+            settingsDoc.Text = deviceFlash.Substring(95, deviceFlash.Length - 95);
 
             return settingsDoc;
         }
@@ -758,7 +758,7 @@ namespace CrimpControlSoftware
                 }
                 catch
                 {
-                    return;
+                    throw;
                 }
                 System.Threading.Thread.Sleep(100);
             }
@@ -792,6 +792,7 @@ namespace CrimpControlSoftware
                     }
                     catch (FTDI.FT_EXCEPTION)
                     {
+                        myFtdiDevice.Close();
                         return ("Failed. Exception thrown when calling ReadFT232REEPROM");
                     }
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
@@ -813,6 +814,7 @@ namespace CrimpControlSoftware
                     }
                     catch (FTDI.FT_EXCEPTION)
                     {
+                        myFtdiDevice.Close();
                         return ("Failed. Exception thrown when calling WriteFT232REEPROM");
                     }
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
@@ -1308,8 +1310,7 @@ namespace CrimpControlSoftware
 
                     UInt32 numBytesWritten = 0;
                     // Each flag maps to one command letter: CALIBRATION to 'A', CONTROL to 'B',
-                    // SERIALIZED to 'O'. The serial path returns true even when the index lookup
-                    // fails.
+                    // SERIALIZED to 'O'.
                     if (flag == Flags.CALIBRATION)
                     {
                         ftStatus = myFtdiDevice.Write("A " /*ascii 'A'*/, 2, ref numBytesWritten);
@@ -1333,6 +1334,8 @@ namespace CrimpControlSoftware
 
                     myFtdiDevice.Close();
                 }
+                else
+                    return (false);
             }
             else
             {
@@ -1494,8 +1497,11 @@ namespace CrimpControlSoftware
                         myFtdiDevice.Close();
                         return FTDI.FT_STATUS.FT_EEPROM_NOT_PROGRAMMED;
                     }
-                    // The write status is overwritten here, so the return value reflects only
-                    // CyclePort.
+                    if (ftStatus != FTDI.FT_STATUS.FT_OK)
+                    {
+                        myFtdiDevice.Close();
+                        return FTDI.FT_STATUS.FT_EEPROM_NOT_PROGRAMMED;
+                    }
                     ftStatus = myFtdiDevice.CyclePort();
                     System.Threading.Thread.Sleep(1500);
                     myFtdiDevice.Close();

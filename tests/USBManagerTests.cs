@@ -111,6 +111,14 @@ namespace CrimpControlSoftware.Tests
         }
 
         [Fact]
+        public void SettingsThatCannotBeWrittenReachTheCallerAsAnError()
+        {
+            Tool.Attach("ftdi");
+            SettingsClass settings = new SettingsClass { Motor_Freq = "fifty" };
+            Assert.Throws<FormatException>(() => new USBManager().DeviceWriteSettings(settings, false, false, false, false));
+        }
+
+        [Fact]
         public void WithoutToolEveryCallFails()
         {
             Tool.Attach(null);
