@@ -108,11 +108,13 @@ namespace CrimpControlSoftware
                     }
                     catch
                     {
+                        RK1.Close();
                         return "";
                     }
 
                 }
             }
+            RK1.Close();
             return serialport;
         }
     
@@ -167,7 +169,7 @@ namespace CrimpControlSoftware
             }
 
             // Check if the device is a FT232R
-            if (devList[0].Type == FTD2XX_NET.FTDI.FT_DEVICE.FT_DEVICE_232R)
+            if (Array.Find(devList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTD2XX_NET.FTDI.FT_DEVICE.FT_DEVICE_232R)
             {
 
                 // The 100 ms pauses give each pin state time to settle before the next write
@@ -243,6 +245,8 @@ namespace CrimpControlSoftware
             {
                 // Wake up the module
                 SerialPort sp = new SerialPort(getSerialPort(), baudrate, Parity.None, 8, StopBits.One);
+                // A module that stops answering ends the wait after the 3 s the 30 passes allow.
+                sp.ReadTimeout = 3000;
                 try
                 {
                     sp.Open();
@@ -251,7 +255,8 @@ namespace CrimpControlSoftware
                     int Cnt = 0;
                     // Sends "M" every 100 ms and adds one received character per pass. The loop
                     // ends only when the collected text is exactly "OK", or after 30 passes. A
-                    // stray extra character therefore makes every later match fail.
+                    // stray extra character therefore makes every later match fail, and false is
+                    // returned.
                     while (!result.Equals("OK") && Cnt++ < 30)
                     {
                         sp.Write("M");
@@ -259,9 +264,12 @@ namespace CrimpControlSoftware
                         result = result + ((char)sp.ReadChar());
                     }
                     sp.Close();
+                    if (!result.Equals("OK"))
+                        return false;
                 }
                 catch
                 {
+                    sp.Close();
                     // Any open, write or read failure, including a timeout, is reported as "device
                     // not found".
                     return false;
@@ -327,9 +335,9 @@ namespace CrimpControlSoftware
                         sp.Close();
 
 
-                        // Returns true once the port opened and the wait loop ended, whether or
-                        // not "OK" arrived.
-                        return true;
+                        // Returns true once "OK" arrived; otherwise the next try runs.
+                        if (result.Contains("OK"))
+                            return true;
 
                     }
                     catch
@@ -396,13 +404,13 @@ namespace CrimpControlSoftware
             }
 
             // Check if the device is a FT232R
-            if (devList[0].Type == FTD2XX_NET.FTDI.FT_DEVICE.FT_DEVICE_232R)
+            if (Array.Find(devList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTD2XX_NET.FTDI.FT_DEVICE.FT_DEVICE_232R)
             {
 
                 // Busy-wait pause before the pins change, in place of Thread.Sleep.
                 int i = 0, j = 0;
                 while (i++ < 10000)
-                    while (j++ < 10000) ;
+                    for (j = 0; j < 10000; j++) ;
 
                 // Put the CBUS in BITBANG MODE - OUTPUT SUPPORT FOR CBUS LINES 0-3 ON FT232R
                 ftStatus = myFtdiDevice.SetBitMode(0xFF, (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
@@ -418,7 +426,7 @@ namespace CrimpControlSoftware
 
                 i = j = 0;
                 while (i++ < 10000)
-                    while (j++ < 10000) ;
+                    for (j = 0; j < 10000; j++) ;
 
                 // Set the "FPGA"    pin high
                 ftStatus = myFtdiDevice.SetBitMode(0xF8, (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
@@ -432,7 +440,7 @@ namespace CrimpControlSoftware
 
                 i = j = 0;
                 while (i++ < 10000)
-                    while (j++ < 10000) ;
+                    for (j = 0; j < 10000; j++) ;
 
                 // Set the "CLOCK"   pin high
                 ftStatus = myFtdiDevice.SetBitMode(0xF0, (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
@@ -448,8 +456,8 @@ namespace CrimpControlSoftware
             {
                 myFtdiDevice.Close();
 
-                // Reports the device as not compatible when the first device in the list is not an
-                // FT232R. The handle opened above is closed first.
+                // Reports the device as not compatible when the device opened by its serial number
+                // is not an FT232R. The handle opened above is closed first.
                 return ("Failed. Device connected is not FT232R - Device is not compatible");
             }
 

@@ -53,6 +53,7 @@ namespace FTD2XX_NET
         public class FT_DEVICE_INFO_NODE
         {
             public FT_DEVICE Type;
+            public string SerialNumber;
             public string Description;
         }
 
@@ -88,9 +89,9 @@ namespace FTD2XX_NET
             List<FT_DEVICE_INFO_NODE> devices = new List<FT_DEVICE_INFO_NODE>();
             string other = Environment.GetEnvironmentVariable("CRIMPTOOL_OTHER");
             if (!string.IsNullOrEmpty(other))
-                devices.Add(new FT_DEVICE_INFO_NODE { Type = FT_DEVICE.FT_DEVICE_BM, Description = other });
+                devices.Add(new FT_DEVICE_INFO_NODE { Type = FT_DEVICE.FT_DEVICE_BM, SerialNumber = "FT000001", Description = other });
             if (SimulatedTool.Link == "ftdi")
-                devices.Add(new FT_DEVICE_INFO_NODE { Type = FT_DEVICE.FT_DEVICE_232R, Description = SimulatedTool.Load()["identity"] });
+                devices.Add(new FT_DEVICE_INFO_NODE { Type = FT_DEVICE.FT_DEVICE_232R, SerialNumber = SimulatedTool.Load()["serial"], Description = SimulatedTool.Load()["identity"] });
             return devices;
         }
 
@@ -130,11 +131,10 @@ namespace FTD2XX_NET
 
         public FT_STATUS OpenBySerialNumber(string serialnumber)
         {
-            List<FT_DEVICE_INFO_NODE> devices = Devices();
-            int tool = devices.FindIndex(d => d.Type == FT_DEVICE.FT_DEVICE_232R);
-            if (tool < 0 || SimulatedTool.Load()["serial"] != serialnumber)
+            int index = Devices().FindIndex(d => d.SerialNumber == serialnumber);
+            if (index < 0)
                 return FT_STATUS.FT_DEVICE_NOT_FOUND;
-            return OpenByIndex((uint)tool);
+            return OpenByIndex((uint)index);
         }
 
         public FT_STATUS Close()

@@ -145,6 +145,13 @@ namespace CrimpControlSoftware.Tests
             Assert.Equal("flash", Tool.Get("mode"));
             Assert.Equal("OK", factory.ResetDevice());
             Assert.Equal("run", Tool.Get("mode"));
+
+            // The tool is found by its serial number when another FTDI device is listed first.
+            Environment.SetEnvironmentVariable("CRIMPTOOL_OTHER", "USB serial cable");
+            Assert.Equal("OK", factory.SwitchToFlashMode());
+            Assert.Equal("flash", Tool.Get("mode"));
+            Assert.Equal("OK", factory.ResetDevice());
+            Assert.Equal("run", Tool.Get("mode"));
         }
 
         [Fact]
