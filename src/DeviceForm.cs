@@ -1402,12 +1402,13 @@ namespace CrimpControlSoftware
 
         private string ReadFirmwareVersion(String filename)
         {
+            FileStream stream = null;
             try
             {
                 // Scans the file one byte at a time for the marker "564552". It keeps every byte
                 // read so far and checks the whole buffer again after each byte, so the cost grows
                 // with the distance to the marker.
-                FileStream stream = new FileStream(filename, FileMode.Open);
+                stream = new FileStream(filename, FileMode.Open);
                 String firstline = "";
                 String version = "";
                 while (stream.CanRead)
@@ -1451,6 +1452,8 @@ namespace CrimpControlSoftware
             }
             catch
             {
+                if (stream != null)
+                    stream.Close();
                 return null;
             }
         }

@@ -840,21 +840,29 @@ namespace CrimpControlSoftware
                     databuffer[1] = (byte)'1';
                     Array.Copy(Supplier, 0, databuffer, 2, Supplier.Length);
                     // A field is sent only if it fits in one 64-byte report with its two header
-                    // bytes, so part and serial strings longer than 62 UTF-8 bytes are skipped
-                    // without notice.
-                    if (databuffer.Length <= 64)
+                    // bytes, so part and serial strings longer than 62 UTF-8 bytes, like a failed
+                    // write, give an error.
+                    if (databuffer.Length <= 64 && mDevice.WriteUSB(databuffer) == 1)
                     {
-                        mDevice.WriteUSB(databuffer);
                         mDevice.ReadUSB(ref databuffer, 50);
+                    }
+                    else
+                    {
+                        mDevice.Close();
+                        return ("Failed to write device");
                     }
                     databuffer = new byte[Serie.Length + 2];
                     databuffer[0] = (byte)'X';
                     databuffer[1] = (byte)'2';
                     Array.Copy(Serie, 0, databuffer, 2, Serie.Length);
-                    if (databuffer.Length <= 64)
+                    if (databuffer.Length <= 64 && mDevice.WriteUSB(databuffer) == 1)
                     {
-                        mDevice.WriteUSB(databuffer);
                         mDevice.ReadUSB(ref databuffer, 50);
+                    }
+                    else
+                    {
+                        mDevice.Close();
+                        return ("Failed to write device");
                     }
                     mDevice.Close();
                 }
@@ -912,7 +920,8 @@ namespace CrimpControlSoftware
             }
             else
             {
-                HID_ReadUSB(out deviceFlash, 'R', (int)flashsize);
+                if (mDevice.FindTheHid() == true)
+                    HID_ReadUSB(out deviceFlash, 'R', (int)flashsize);
             }
             return (deviceFlash);
         }
@@ -1521,7 +1530,8 @@ namespace CrimpControlSoftware
                 {
                     if (xdecrip.Length > 2)
                     {
-                        DeviceWriteInfo(xdecrip[0], xdecrip[2], xdecrip[1]);
+                        if (!DeviceWriteInfo(xdecrip[0], xdecrip[2], xdecrip[1]).Equals("OK"))
+                            return (FTDI.FT_STATUS.FT_EEPROM_NOT_PROGRAMMED);
                     }
                 }
                 return (FTDI.FT_STATUS.FT_OK);

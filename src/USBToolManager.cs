@@ -70,13 +70,19 @@ namespace CrimpControlSoftware
                 mysport.Open();
                 if (mysport.IsOpen)
                 {
-                    mysport.Write(mBuffer[0].ToString());
-                    System.Threading.Thread.Sleep(20);
-                    mysport.Write(mBuffer[1].ToString());
-                    System.Threading.Thread.Sleep(20);
-                    mysport.Write(mBuffer[2].ToString());
-                    System.Threading.Thread.Sleep(20);
-                    mysport.Close();
+                    try
+                    {
+                        mysport.Write(mBuffer[0].ToString());
+                        System.Threading.Thread.Sleep(20);
+                        mysport.Write(mBuffer[1].ToString());
+                        System.Threading.Thread.Sleep(20);
+                        mysport.Write(mBuffer[2].ToString());
+                        System.Threading.Thread.Sleep(20);
+                    }
+                    finally
+                    {
+                        mysport.Close();
+                    }
                     System.Threading.Thread.Sleep(20);
                 }
             }
@@ -378,13 +384,14 @@ namespace CrimpControlSoftware
                     return "Failed to open device (error " + ftStatus.ToString() + ")";
                 }
                 string com = "Failed";
-                // If the first listed device is not an FT232R, "Failed" is returned.
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                // If the device opened is not an FT232R, "Failed" is returned.
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     // Obtain COM port of attached device
                     ftStatus = myFtdiDevice.GetCOMPort(out com);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
+                        myFtdiDevice.Close();
                         return "Failed to get device list (error " + ftStatus.ToString() + ")";
                     }
                 }
@@ -442,7 +449,7 @@ namespace CrimpControlSoftware
                     Error = "Failed to open device (error " + ftStatus.ToString() + ")";
                     return false;
                 }
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     // Order matters: all pins high (0xFF), then only bit 1 high (0xF2), then all
                     // low (0xF0), with 100 ms between steps so the tool sees each level.
@@ -532,7 +539,7 @@ namespace CrimpControlSoftware
                     Error = "Failed to open device (error " + ftStatus.ToString() + ")";
                     return false;
                 }
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     // Same pin sequence as flash mode but with bit 3 high (0xF8) in the middle
                     // step; the final 200 ms wait gives the tool time before it is opened again.
@@ -606,11 +613,12 @@ namespace CrimpControlSoftware
                     return "Failed to open device (error " + ftStatus.ToString() + ")";
                 }
                 string Serial = "Failed";
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     ftStatus = myFtdiDevice.GetDescription(out Serial);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
+                        myFtdiDevice.Close();
                         return "Failed to get device list (error " + ftStatus.ToString() + ")";
                     }
                 }
@@ -706,7 +714,7 @@ namespace CrimpControlSoftware
                 {
                     return "";
                 }
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     // 19200 baud, 8 data bits, 1 stop bit, no parity, no flow control; the 1000 ms
                     // read timeout covers the 127-byte reply.
@@ -738,8 +746,10 @@ namespace CrimpControlSoftware
             }
             else
             {
-                // The success flag of HID_ReadUSB is ignored; on failure returnString is "".
-                HID_ReadUSB(out returnString, 'R', (int)flashsize);
+                // The device is opened first. The success flag of HID_ReadUSB is ignored; on failure
+                // returnString is "".
+                if (mDevice.FindTheHid())
+                    HID_ReadUSB(out returnString, 'R', (int)flashsize);
             
             }
             return returnString;
@@ -772,7 +782,7 @@ namespace CrimpControlSoftware
                 {
                     return "";
                 }
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     myFtdiDevice.SetBaudRate(baudrate);
                     myFtdiDevice.SetDataCharacteristics(8, 0, 0);
@@ -840,7 +850,7 @@ namespace CrimpControlSoftware
                 {
                     return "";
                 }
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     myFtdiDevice.SetBaudRate(baudrate);
                     myFtdiDevice.SetDataCharacteristics(8, 0, 0);
@@ -916,7 +926,7 @@ namespace CrimpControlSoftware
                 {
                     return "";
                 }
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     myFtdiDevice.SetBaudRate(baudrate);
                     myFtdiDevice.SetDataCharacteristics(8, 0, 0);
@@ -992,7 +1002,7 @@ namespace CrimpControlSoftware
                 {
                     return "";
                 }
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     myFtdiDevice.SetBaudRate(baudrate);
                     myFtdiDevice.SetDataCharacteristics(8, 0, 0);
@@ -1071,7 +1081,7 @@ namespace CrimpControlSoftware
                 {
                     return "";
                 }
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     myFtdiDevice.SetBaudRate(baudrate);
                     myFtdiDevice.SetDataCharacteristics(8, 0, 0);
@@ -1159,7 +1169,7 @@ namespace CrimpControlSoftware
                 myFtdiDevice.SetLatency(10);
                 myFtdiDevice.SetTimeouts(500, 500);
                 // Check the port type
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     // Write the the characters to the device
                     UInt32 numBytesWritten = 0;
@@ -1249,7 +1259,7 @@ namespace CrimpControlSoftware
                     return "Failed to open device (error " + ftStatus.ToString() + ")";
                 }
                 // Check device type
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     // Read existing EEPROM contents
                     FTDI.FT232R_EEPROM_STRUCTURE myFT232REEData = new FTDI.FT232R_EEPROM_STRUCTURE();
@@ -1261,6 +1271,7 @@ namespace CrimpControlSoftware
                     }
                     catch (FTDI.FT_EXCEPTION)
                     {
+                        myFtdiDevice.Close();
                         return "Failed. Exception thrown when calling ReadFT232REEPROM";
                     }
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
@@ -1276,6 +1287,7 @@ namespace CrimpControlSoftware
                     }
                     catch (FTDI.FT_EXCEPTION)
                     {
+                        myFtdiDevice.Close();
                         return "Failed. Exception thrown when calling WriteFT232REEPROM";
                     }
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
@@ -1283,6 +1295,11 @@ namespace CrimpControlSoftware
                         myFtdiDevice.Close();
                         return "Failed to write device EEPROM (error " + ftStatus.ToString() + ")";
                     }
+                }
+                else
+                {
+                    myFtdiDevice.Close();
+                    return "Failed Device connected is not FT232R - Device is not compatible";
                 }
                 // Close our device
                 myFtdiDevice.Close();
@@ -1300,22 +1317,30 @@ namespace CrimpControlSoftware
                     data[0] = (byte)'X';
                     data[1] = (byte)'1';
                     Array.Copy(dpart, 0, data, 2, dpart.Length);
-                    // A field longer than 62 bytes would not fit in one 64-byte report and is
-                    // skipped without an error.
-                    if (data.Length <= 64)
+                    // A field longer than 62 bytes would not fit in one 64-byte report; it, or a
+                    // failed write, gives an error.
+                    if (data.Length <= 64 && mDevice.WriteUSB(data) == 1)
                     {
-                        mDevice.WriteUSB(data);
                         mDevice.ReadUSB(ref data, 50);
+                    }
+                    else
+                    {
+                        mDevice.Close();
+                        return "Failed to write device";
                     }
 
                     data = new Byte[dserial.Length + 2];
                     data[0] = (byte)'X';
                     data[1] = (byte)'2';
                     Array.Copy(dserial, 0, data, 2, dserial.Length);
-                    if (data.Length <= 64)
+                    if (data.Length <= 64 && mDevice.WriteUSB(data) == 1)
                     {
-                        mDevice.WriteUSB(data);
                         mDevice.ReadUSB(ref data, 50);
+                    }
+                    else
+                    {
+                        mDevice.Close();
+                        return "Failed to write device";
                     }
                     mDevice.Close();
                 }
@@ -1388,7 +1413,7 @@ namespace CrimpControlSoftware
                 myFtdiDevice.SetTimeouts(500, 500);
 
                 // Check the port type
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     // Write the the characters to the device
                     UInt32 numBytesWritten = 0;
@@ -1490,7 +1515,7 @@ namespace CrimpControlSoftware
                 myFtdiDevice.SetTimeouts(500, 500);
 
                 // Check the port type
-                if (ftdiDeviceList[0].Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
+                if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     // Write the the characters to the device
                     UInt32 numBytesWritten = 0;

@@ -67,6 +67,7 @@ namespace CrimpControlSoftware.Tests
             Assert.Equal("01480", usb.DeviceReadGoodCrimp());
             usb.DeviceResetCrimp();
             Assert.Equal("00000", usb.DeviceReadCrimp());
+            Assert.Equal(127, usb.DeviceRead().Length);
 
             Assert.True(usb.DeviceErase());
             Assert.Equal("11", usb.DeviceReadFlags());
@@ -129,6 +130,8 @@ namespace CrimpControlSoftware.Tests
             Assert.False(usb.DeviceErase());
             Assert.Equal("Failed.", usb.DeviceReset());
             Assert.Equal("Failed", usb.DeviceRestart());
+            Assert.Equal(FTDI.FT_STATUS.FT_EEPROM_NOT_PROGRAMMED, usb.InitializeUSB("Maker", "USB_2.3.0.0", "CT-500|27010001|5.0"));
+            USBToolManager.USB_NEW = true;
             Assert.Equal(FTDI.FT_STATUS.FT_EEPROM_NOT_PROGRAMMED, usb.InitializeUSB("Maker", "USB_2.3.0.0", "CT-500|27010001|5.0"));
             Assert.Equal("Failed. No Devices found.", new USBManagerFactory().ResetDevice());
         }

@@ -1,11 +1,11 @@
+using System;
 using Xunit;
 
 namespace CrimpControlSoftware.Tests
 {
     public class USBToolManagerTests
     {
-        // On the HID link the device must be open before a read; the program opens it by
-        // looking for the port.
+        // The program looks for the port before a read.
         static void Open(string link)
         {
             Assert.Equal(link == "hid" ? "USB" : "COM3", USBToolManager.getSerialPort());
@@ -18,9 +18,20 @@ namespace CrimpControlSoftware.Tests
         {
             Tool.Attach(link, "settings=" + Tool.Record("Line 4 press").Replace("00300", "00450"));
             Open(link);
+            USBToolManager.DeviceReadCrimp(); // closes the HID device, as every counter read does
             SettingsClass settings = USBToolManager.ReadParameters();
             Assert.Equal("450", settings.Crimps_servicing);
             Assert.StartsWith("Line 4 press", settings.Text);
+        }
+
+        [Fact]
+        public void FindsTheToolListedAfterAnotherFtdiDevice()
+        {
+            Tool.Attach("ftdi");
+            Environment.SetEnvironmentVariable("CRIMPTOOL_OTHER", "USB serial cable");
+            Assert.Equal("COM3", USBToolManager.getSerialPort());
+            Assert.Equal("CT-200|24030007|2.3", USBToolManager.GetDescription());
+            Assert.Equal("01500", USBToolManager.DeviceReadCrimp());
         }
 
         [Theory]
