@@ -721,9 +721,11 @@ namespace CrimpControlSoftware
                 bool ok = false;
 
                 // The erase is tried twice. Flags and settings are written only after an erase
-                // succeeds, but the crimp counter reset runs either way.
+                // succeeds, but the crimp counter reset runs either way. The record is built
+                // first, so settings that cannot be written leave the device untouched.
                 try
                 {
+                    string record = SettingsToDevice(settingsDoc);
                     if (DeviceErase())
                     {
                         ok = true;
@@ -748,7 +750,7 @@ namespace CrimpControlSoftware
                             DeviceSetFlag(Flags.CONTROL);
                         }
                         System.Threading.Thread.Sleep(100);
-                        DeviceWrite(SettingsToDevice(settingsDoc));
+                        DeviceWrite(record);
                     }
 
 

@@ -1590,6 +1590,17 @@ namespace CrimpControlSoftware
                 System.Threading.Thread.Sleep(300);
                 try
                 {
+                    // With resetCycles the crimp count goes to "00000" and the service count
+                    // to numCycles padded to five digits, e.g. 250 becomes "00250". The record is
+                    // built before the erase, so settings that cannot be written leave the tool
+                    // untouched.
+                    if (resetCycles)
+                    {
+                        settings.Crimps_number = "00000";
+                        settings.Crimps_servicing = string.Format("{0:00000}", numCycles);
+
+                    }
+                    string record = settings.SettingsToString();
                     if (USBToolManager.DeviceErase())
                     {
                         bResult = true;
@@ -1602,15 +1613,7 @@ namespace CrimpControlSoftware
                         System.Threading.Thread.Sleep(200);
                         USBToolManager.DeviceResetCrimp();
                         System.Threading.Thread.Sleep(200);
-                        // With resetCycles the crimp count goes to "00000" and the service count
-                        // to numCycles padded to five digits, e.g. 250 becomes "00250".
-                        if (resetCycles)
-                        {
-                            settings.Crimps_number = "00000";
-                            settings.Crimps_servicing = string.Format("{0:00000}", numCycles);
-
-                        }
-                        return USBToolManager.DeviceWrite(settings.SettingsToString());
+                        return USBToolManager.DeviceWrite(record);
                     }
                 }
                 catch

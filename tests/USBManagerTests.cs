@@ -115,8 +115,11 @@ namespace CrimpControlSoftware.Tests
         public void SettingsThatCannotBeWrittenReachTheCallerAsAnError()
         {
             Tool.Attach("ftdi");
+            string record = Tool.Get("settings"), flags = Tool.Get("flags");
             SettingsClass settings = new SettingsClass { Motor_Freq = "fifty" };
             Assert.Throws<FormatException>(() => new USBManager().DeviceWriteSettings(settings, false, false, false, false));
+            Assert.Equal(record, Tool.Get("settings"));
+            Assert.Equal(flags, Tool.Get("flags"));
         }
 
         [Fact]

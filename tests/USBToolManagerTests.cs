@@ -46,6 +46,18 @@ namespace CrimpControlSoftware.Tests
             Assert.Equal("00000", Tool.Get("crimps"));
         }
 
+        [Fact]
+        public void SettingsThatCannotBeWrittenLeaveTheToolAsItWas()
+        {
+            Tool.Attach("ftdi");
+            string record = Tool.Get("settings"), crimps = Tool.Get("crimps");
+            SettingsClass settings = SettingsClass.SettingsFromString(Tool.Record("Serviced"));
+            settings.Motor_Freq = "fifty";
+            Assert.False(USBToolManager.UpdateParameters(settings, 250, true));
+            Assert.Equal(record, Tool.Get("settings"));
+            Assert.Equal(crimps, Tool.Get("crimps"));
+        }
+
         [Theory]
         [InlineData("ftdi", "CT-400|26010001|4.0")]
         [InlineData("hid", "CT-400|26010001|2.3")]
