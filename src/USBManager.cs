@@ -257,11 +257,11 @@ namespace CrimpControlSoftware
 
             FTDI myFtdiDevice = new FTDI();
 
-            int ttvt = getIndex();
+            int deviceIndex = getIndex();
 
-            if (ttvt >= 0)
+            if (deviceIndex >= 0)
             {
-                ftStatus = myFtdiDevice.OpenByIndex((uint)ttvt);
+                ftStatus = myFtdiDevice.OpenByIndex((uint)deviceIndex);
                 if (ftStatus != FTDI.FT_STATUS.FT_OK)
                 {
                     port = "Failed to open device (error " + ftStatus.ToString() + ")";
@@ -306,11 +306,11 @@ namespace CrimpControlSoftware
                 FTDI.FT_STATUS ftStatus = FTDI.FT_STATUS.FT_OK;
 
                 FTDI myFtdiDevice = new FTDI();
-                int ttvt = getIndex();
+                int deviceIndex = getIndex();
 
-                if (ttvt >= 0)
+                if (deviceIndex >= 0)
                 {
-                    ftStatus = myFtdiDevice.OpenByIndex((uint)ttvt);
+                    ftStatus = myFtdiDevice.OpenByIndex((uint)deviceIndex);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         return ("Failed to open device (error " + ftStatus.ToString() + ")");
@@ -393,10 +393,10 @@ namespace CrimpControlSoftware
                 // Create new instance of the FTDI device class
                 FTDI myFtdiDevice = new FTDI();
 
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    ftStatus = myFtdiDevice.OpenByIndex((uint)ttvt);
+                    ftStatus = myFtdiDevice.OpenByIndex((uint)deviceIndex);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         return "Failed to open device (error " + ftStatus.ToString() + ")";
@@ -456,10 +456,10 @@ namespace CrimpControlSoftware
                 FTDI.FT_STATUS ftStatus = FTDI.FT_STATUS.FT_OK;
                 FTDI myFtdiDevice = new FTDI();
 
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    ftStatus = myFtdiDevice.OpenByIndex((uint)ttvt);
+                    ftStatus = myFtdiDevice.OpenByIndex((uint)deviceIndex);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                         return ("Failed to open device (error " + ftStatus.ToString() + ")");
                     System.Threading.Thread.Sleep(50);
@@ -503,10 +503,10 @@ namespace CrimpControlSoftware
                 // Create new instance of the FTDI device class
                 FTDI myFtdiDevice = new FTDI();
 
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    ftStatus = myFtdiDevice.OpenByIndex((uint)ttvt);
+                    ftStatus = myFtdiDevice.OpenByIndex((uint)deviceIndex);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         return ("Failed to open device (error " + ftStatus.ToString() + ")");
@@ -687,7 +687,7 @@ namespace CrimpControlSoftware
 
         public SettingsClass DeviceReadSettings()
         {
-            string DeviceRead;
+            string deviceFlash;
             SettingsClass device;
             // getLastSerialPort never returns an empty string, so this branch is always taken. Any
             // parse failure on a short or malformed read gives null.
@@ -695,11 +695,9 @@ namespace CrimpControlSoftware
             {
                 try
                 {
-                    DeviceRead = "";
-
-                    DeviceRead = this.DeviceRead();
+                    deviceFlash = this.DeviceRead();
                     Thread.Sleep(100);
-                    device = DeviceToSettings(DeviceRead);
+                    device = DeviceToSettings(deviceFlash);
                 }
                 catch
                 {
@@ -774,10 +772,10 @@ namespace CrimpControlSoftware
                 FTDI.FT_STATUS ftStatus = FTDI.FT_STATUS.FT_OK;
                 FTDI myFtdiDevice = new FTDI();
 
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    ftStatus = myFtdiDevice.OpenByIndex((uint)ttvt);
+                    ftStatus = myFtdiDevice.OpenByIndex((uint)deviceIndex);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         return ("Failed to open device (error " + ftStatus.ToString() + ")");
@@ -833,14 +831,14 @@ namespace CrimpControlSoftware
 
                 System.Text.UTF8Encoding enc = new System.Text.UTF8Encoding();
                 byte[] databuffer = new byte[] { };
-                byte[] Supplier = enc.GetBytes(partName.ToCharArray());
+                byte[] Part = enc.GetBytes(partName.ToCharArray());
                 byte[] Serie = enc.GetBytes(serialID.ToCharArray());
                 if (mDevice.FindTheHid() == true)
                 {
-                    databuffer = new byte[Supplier.Length + 2];
+                    databuffer = new byte[Part.Length + 2];
                     databuffer[0] = (byte)'X';
                     databuffer[1] = (byte)'1';
-                    Array.Copy(Supplier, 0, databuffer, 2, Supplier.Length);
+                    Array.Copy(Part, 0, databuffer, 2, Part.Length);
                     // A field is sent only if it fits in one 64-byte report with its two header
                     // bytes, so part and serial strings longer than 62 UTF-8 bytes, like a failed
                     // write, give an error.
@@ -883,11 +881,11 @@ namespace CrimpControlSoftware
                 // Create new instance of the FTDI device class
                 FTDI myFtdiDevice = new FTDI();
 
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
 
-                    ftStatus = myFtdiDevice.OpenByIndex((uint)ttvt);
+                    ftStatus = myFtdiDevice.OpenByIndex((uint)deviceIndex);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                         return ("Failed to open device (error " + ftStatus.ToString() + ")");
                     System.Threading.Thread.Sleep(100);
@@ -940,10 +938,10 @@ namespace CrimpControlSoftware
 
 
                 System.Threading.Thread.Sleep(100);
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    if (myFtdiDevice.OpenByIndex((uint)ttvt) != FTDI.FT_STATUS.FT_OK)
+                    if (myFtdiDevice.OpenByIndex((uint)deviceIndex) != FTDI.FT_STATUS.FT_OK)
                     {
                         return ("");
                     }
@@ -993,10 +991,10 @@ namespace CrimpControlSoftware
                 FTDI myFtdiDevice = new FTDI();
                 myFtdiDevice.CyclePort();
                 System.Threading.Thread.Sleep(500);
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    if (myFtdiDevice.OpenByIndex((uint)ttvt) != FTDI.FT_STATUS.FT_OK)
+                    if (myFtdiDevice.OpenByIndex((uint)deviceIndex) != FTDI.FT_STATUS.FT_OK)
                     {
                         return ("");
                     }
@@ -1057,10 +1055,10 @@ namespace CrimpControlSoftware
                 FTDI myFtdiDevice = new FTDI();
                 myFtdiDevice.CyclePort();
                 System.Threading.Thread.Sleep(500);
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    if (myFtdiDevice.OpenByIndex((uint)ttvt) != FTDI.FT_STATUS.FT_OK)
+                    if (myFtdiDevice.OpenByIndex((uint)deviceIndex) != FTDI.FT_STATUS.FT_OK)
                     {
                         return ("");
                     }
@@ -1119,10 +1117,10 @@ namespace CrimpControlSoftware
             if (USBToolManager.USB_NEW == false)
             {
                 FTDI myFtdiDevice = new FTDI();
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    if (myFtdiDevice.OpenByIndex((uint)ttvt) != FTDI.FT_STATUS.FT_OK)
+                    if (myFtdiDevice.OpenByIndex((uint)deviceIndex) != FTDI.FT_STATUS.FT_OK)
                     {
                         return ("");
                     }
@@ -1179,10 +1177,10 @@ namespace CrimpControlSoftware
             {
                 FTDI myFtdiDevice = new FTDI();
 
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    if (myFtdiDevice.OpenByIndex((uint)ttvt) != FTDI.FT_STATUS.FT_OK)
+                    if (myFtdiDevice.OpenByIndex((uint)deviceIndex) != FTDI.FT_STATUS.FT_OK)
                     {
                         return false;
                     }
@@ -1242,10 +1240,10 @@ namespace CrimpControlSoftware
             {
                 FTDI myFtdiDevice = new FTDI();
 
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    if (myFtdiDevice.OpenByIndex((uint)ttvt) != FTDI.FT_STATUS.FT_OK)
+                    if (myFtdiDevice.OpenByIndex((uint)deviceIndex) != FTDI.FT_STATUS.FT_OK)
                     {
                         return false;
                     }
@@ -1303,10 +1301,10 @@ namespace CrimpControlSoftware
                 FTDI.FT_STATUS ftStatus = FTDI.FT_STATUS.FT_OK;
                 FTDI myFtdiDevice = new FTDI();
 
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    ftStatus = myFtdiDevice.OpenByIndex((uint)ttvt);
+                    ftStatus = myFtdiDevice.OpenByIndex((uint)deviceIndex);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         return (false);
@@ -1389,10 +1387,10 @@ namespace CrimpControlSoftware
             {
                 FTDI myFtdiDevice = new FTDI();
 
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    if (myFtdiDevice.OpenByIndex((uint)ttvt) != FTDI.FT_STATUS.FT_OK)
+                    if (myFtdiDevice.OpenByIndex((uint)deviceIndex) != FTDI.FT_STATUS.FT_OK)
                     {
                         return ("");
                     }
@@ -1452,10 +1450,10 @@ namespace CrimpControlSoftware
                 // Create new instance of the FTDI device class
                 FTDI myFtdiDevice = new FTDI();
 
-                int ttvt = getIndex();
-                if (ttvt >= 0)
+                int deviceIndex = getIndex();
+                if (deviceIndex >= 0)
                 {
-                    ftStatus = myFtdiDevice.OpenByIndex((uint)ttvt);
+                    ftStatus = myFtdiDevice.OpenByIndex((uint)deviceIndex);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         return (ftStatus);
@@ -1527,12 +1525,12 @@ namespace CrimpControlSoftware
                 // A description of the form "part|serial|version" is split so that the HID path
                 // stores the same fields. With fewer than three parts nothing is written, yet
                 // FT_OK is still returned.
-                string[] xdecrip = description.Split(new char[] { '|' });
-                if (xdecrip != null)
+                string[] descriptionParts = description.Split(new char[] { '|' });
+                if (descriptionParts != null)
                 {
-                    if (xdecrip.Length > 2)
+                    if (descriptionParts.Length > 2)
                     {
-                        if (!DeviceWriteInfo(xdecrip[0], xdecrip[2], xdecrip[1]).Equals("OK"))
+                        if (!DeviceWriteInfo(descriptionParts[0], descriptionParts[2], descriptionParts[1]).Equals("OK"))
                             return (FTDI.FT_STATUS.FT_EEPROM_NOT_PROGRAMMED);
                     }
                 }

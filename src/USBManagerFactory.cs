@@ -81,22 +81,22 @@ namespace CrimpControlSoftware
         public string getSerialPort()
         {
             // Get the serial port by reading the registry value SERIALCOMM from local machine
-            RegistryKey RK1 = Registry.LocalMachine.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM");
+            RegistryKey serialCommKey = Registry.LocalMachine.OpenSubKey("HARDWARE\\DEVICEMAP\\SERIALCOMM");
             // The SERIALCOMM key does not exist when Windows has no serial ports, so this case is
             // reported as "not found".
-            if (RK1 == null)
+            if (serialCommKey == null)
                 return "";
-            String[] str = RK1.GetValueNames();
+            String[] valueNames = serialCommKey.GetValueNames();
 
             //Check for the string VCP in COM port name
             string serialport = "";
-            foreach (string s in str)
+            foreach (string s in valueNames)
             {
                 // Only entries whose value name contains "VCP" count. If several match, the last
                 // one that opens wins.
                 if (s.Contains("VCP"))
                 {
-                    serialport = (string)RK1.GetValue(s);
+                    serialport = (string)serialCommKey.GetValue(s);
                     SerialPort port = new SerialPort(serialport, baudrate, Parity.None, 8, StopBits.One);
                     // The port is opened and closed again to test that it can be used. If any
                     // matching port fails to open, the whole search returns an empty string, even
@@ -108,13 +108,13 @@ namespace CrimpControlSoftware
                     }
                     catch
                     {
-                        RK1.Close();
+                        serialCommKey.Close();
                         return "";
                     }
 
                 }
             }
-            RK1.Close();
+            serialCommKey.Close();
             return serialport;
         }
     

@@ -95,9 +95,9 @@ namespace CrimpControlSoftware
                         data[i] = (byte)mBuffer[i];
                     // The result reports only the write status; the reply read into data
                     // afterwards is not checked.
-                    int addnum = mDevice.WriteUSB(data);
+                    int writeResult = mDevice.WriteUSB(data);
                     mDevice.ReadUSB(ref data, 50);
-                    if (addnum != 1)
+                    if (writeResult != 1)
                         bResult = false;
                     mDevice.Close();
                 }
@@ -243,14 +243,14 @@ namespace CrimpControlSoftware
             // nbFor itself (0-based) or nbFor + 1 as a digit.
             if(rest > 0)
             {
-                int tt = 0;
+                int lastBlock = 0;
                 if(nbFor > 0)
-                    tt = nbFor;
+                    lastBlock = nbFor;
 
                 if (cmd == 'I')
-                    data = new byte[2] { (byte)cmd, (byte)tt };
+                    data = new byte[2] { (byte)cmd, (byte)lastBlock };
                 else
-                    data = new byte[2] { (byte)cmd, (byte)(tt + '0' + 1) };
+                    data = new byte[2] { (byte)cmd, (byte)(lastBlock + '0' + 1) };
                 if (mDevice.TransactionUSB(ref data) == 1)    
                 {
                     // Only the first rest bytes of the reply are kept, so anything past nbdata in
@@ -316,13 +316,13 @@ namespace CrimpControlSoftware
             }
             if(rest > 0)
             {
-                int tt = 0;
+                int lastBlock = 0;
                 if (nbFor > 0)
-                    tt = nbFor;
+                    lastBlock = nbFor;
                 // The last report is still 64 bytes long; the bytes after rest stay zero.
                 data = new Byte[nb_by_block + 2];
                 data[0] = (byte)'W';
-                data[1] = (byte)('0' + tt + 1);
+                data[1] = (byte)('0' + lastBlock + 1);
                 System.Array.Copy(data64, index, data, 2, rest);
 
                 if (mDevice.WriteUSB(data) == 1)
@@ -585,7 +585,7 @@ namespace CrimpControlSoftware
         /// </summary>
         public static string GetDescription()
         {
-            String SerialRet = "Failed";
+            String DescriptionRet = "Failed";
             if (!USB_NEW)
             {
                 uint ftdiDeviceCount = 0;
@@ -612,10 +612,10 @@ namespace CrimpControlSoftware
                 {
                     return "Failed to open device (error " + ftStatus.ToString() + ")";
                 }
-                string Serial = "Failed";
+                string Description = "Failed";
                 if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
-                    ftStatus = myFtdiDevice.GetDescription(out Serial);
+                    ftStatus = myFtdiDevice.GetDescription(out Description);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();
@@ -623,7 +623,7 @@ namespace CrimpControlSoftware
                     }
                 }
                 myFtdiDevice.Close();
-                return Serial;
+                return Description;
             }
             else
             {
@@ -644,7 +644,7 @@ namespace CrimpControlSoftware
                         else
                         {
                             mDevice.Close();
-                            return SerialRet;
+                            return DescriptionRet;
                         }
                     }
 
@@ -658,7 +658,7 @@ namespace CrimpControlSoftware
                         else
                         {
                             mDevice.Close();
-                            return SerialRet;
+                            return DescriptionRet;
                         }
                     }
 
@@ -672,10 +672,10 @@ namespace CrimpControlSoftware
                         else
                         {
                             mDevice.Close();
-                            return SerialRet;
+                            return DescriptionRet;
                         }
                     }
-                    SerialRet = str;
+                    DescriptionRet = str;
                     mDevice.Close();
                 }
                 else
@@ -683,7 +683,7 @@ namespace CrimpControlSoftware
                     return "Failed to read device";
                 }
             }
-            return SerialRet;
+            return DescriptionRet;
         }
 
         /// <summary>
