@@ -405,21 +405,21 @@ namespace CrimpControlSoftware
                     // flash mode. The 200 ms gaps let each pin level settle before the next step.
                     System.Threading.Thread.Sleep(50);
                     // Trimitiere pini I/O
-                    ftStatus = myFtdiDevice.SetBitMode(0xFF, 0x20);
+                    ftStatus = myFtdiDevice.SetBitMode(0xFF, FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();
                         return ("Failed to set BitBang CBUS (error " + ftStatus.ToString() + ")");
                     }
                     System.Threading.Thread.Sleep(200);
-                    ftStatus = myFtdiDevice.SetBitMode(0xF2, 0x20);
+                    ftStatus = myFtdiDevice.SetBitMode(0xF2, FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();
                         return ("Failed to set BitBang CBUS (error " + ftStatus.ToString() + ")");
                     }
                     System.Threading.Thread.Sleep(200);
-                    ftStatus = myFtdiDevice.SetBitMode(0xF0, 0x20);
+                    ftStatus = myFtdiDevice.SetBitMode(0xF0, FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();
@@ -466,21 +466,21 @@ namespace CrimpControlSoftware
                     // This is the same CBUS sequence as flash mode, but with a different middle
                     // pattern and shorter gaps. The final 500 ms wait gives the target time to
                     // restart.
-                    ftStatus = myFtdiDevice.SetBitMode(0xFF, 0x20);
+                    ftStatus = myFtdiDevice.SetBitMode(0xFF, FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();
                         return ("Failed to set BitBang CBUS (error " + ftStatus.ToString() + ")");
                     }
                     System.Threading.Thread.Sleep(100);
-                    ftStatus = myFtdiDevice.SetBitMode(0xF8, 0x20);
+                    ftStatus = myFtdiDevice.SetBitMode(0xF8, FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();
                         return ("Failed to set BitBang CBUS (error " + ftStatus.ToString() + ")");
                     }
                     System.Threading.Thread.Sleep(100);
-                    ftStatus = myFtdiDevice.SetBitMode(0xF0, 0x20);
+                    ftStatus = myFtdiDevice.SetBitMode(0xF0, FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();

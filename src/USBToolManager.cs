@@ -65,8 +65,8 @@ namespace CrimpControlSoftware
 
             if (!USB_NEW)
             {
-                // The port is opened at 19200 8N1, which matches baudrate used by the FTDI paths.
-                SerialPort mysport = new SerialPort(comport, 19200, Parity.None, 8, StopBits.One);
+                // The port is opened 8N1 at the baudrate of the FTDI paths.
+                SerialPort mysport = new SerialPort(comport, (int)baudrate, Parity.None, 8, StopBits.One);
                 mysport.Open();
                 if (mysport.IsOpen)
                 {
@@ -454,7 +454,7 @@ namespace CrimpControlSoftware
                     // Order matters: all pins high (0xFF), then only bit 1 high (0xF2), then all
                     // low (0xF0), with 100 ms between steps so the tool sees each level.
                     Thread.Sleep(100);
-                    ftStatus = myFtdiDevice.SetBitMode((byte)255, (byte)0x20);
+                    ftStatus = myFtdiDevice.SetBitMode(0xFF, FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();
@@ -462,7 +462,7 @@ namespace CrimpControlSoftware
                         return false;
                     }
                     Thread.Sleep(100);
-                    ftStatus = myFtdiDevice.SetBitMode(0xF2, (byte)0x20);
+                    ftStatus = myFtdiDevice.SetBitMode(0xF2, FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();
@@ -470,7 +470,7 @@ namespace CrimpControlSoftware
                         return false;
                     }
                     Thread.Sleep(100);
-                    ftStatus = myFtdiDevice.SetBitMode(0xF0, (byte)0x20);
+                    ftStatus = myFtdiDevice.SetBitMode(0xF0, FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();
@@ -543,7 +543,7 @@ namespace CrimpControlSoftware
                 {
                     // Same pin sequence as flash mode but with bit 3 high (0xF8) in the middle
                     // step; the final 200 ms wait gives the tool time before it is opened again.
-                    ftStatus = myFtdiDevice.SetBitMode((byte)255, (byte)0x20);
+                    ftStatus = myFtdiDevice.SetBitMode(0xFF, FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();
@@ -551,7 +551,7 @@ namespace CrimpControlSoftware
                         return false;
                     }
                     Thread.Sleep(100);
-                    ftStatus = myFtdiDevice.SetBitMode(0xF8, (byte)0x20);
+                    ftStatus = myFtdiDevice.SetBitMode(0xF8, FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();
@@ -559,7 +559,7 @@ namespace CrimpControlSoftware
                         return false;
                     }
                     Thread.Sleep(100);
-                    ftStatus = myFtdiDevice.SetBitMode(0xF0, (byte)0x20);
+                    ftStatus = myFtdiDevice.SetBitMode(0xF0, FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
                     if (ftStatus != FTDI.FT_STATUS.FT_OK)
                     {
                         myFtdiDevice.Close();
@@ -719,8 +719,8 @@ namespace CrimpControlSoftware
                     // 19200 baud, 8 data bits, 1 stop bit, no parity, no flow control; the 1000 ms
                     // read timeout covers the 127-byte reply.
                     myFtdiDevice.SetBaudRate(baudrate);
-                    myFtdiDevice.SetDataCharacteristics(8, 0, 0);
-                    myFtdiDevice.SetFlowControl(0x0000, 0, 0);
+                    myFtdiDevice.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
+                    myFtdiDevice.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_NONE, 0, 0);
                     myFtdiDevice.SetLatency(100);
                     myFtdiDevice.SetTimeouts(1000, 100);
                     // Write the the characters to the device
@@ -785,8 +785,8 @@ namespace CrimpControlSoftware
                 if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     myFtdiDevice.SetBaudRate(baudrate);
-                    myFtdiDevice.SetDataCharacteristics(8, 0, 0);
-                    myFtdiDevice.SetFlowControl(0x0000, 0, 0);
+                    myFtdiDevice.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
+                    myFtdiDevice.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_NONE, 0, 0);
                     myFtdiDevice.SetLatency(100);
                     myFtdiDevice.SetTimeouts(1000, 100);
                     // Write the the characters to the device
@@ -853,8 +853,8 @@ namespace CrimpControlSoftware
                 if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     myFtdiDevice.SetBaudRate(baudrate);
-                    myFtdiDevice.SetDataCharacteristics(8, 0, 0);
-                    myFtdiDevice.SetFlowControl(0x0000, 0, 0);
+                    myFtdiDevice.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
+                    myFtdiDevice.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_NONE, 0, 0);
                     myFtdiDevice.SetLatency(100);
                     myFtdiDevice.SetTimeouts(500, 500);
                     // Write the the characters to the device
@@ -929,8 +929,8 @@ namespace CrimpControlSoftware
                 if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     myFtdiDevice.SetBaudRate(baudrate);
-                    myFtdiDevice.SetDataCharacteristics(8, 0, 0);
-                    myFtdiDevice.SetFlowControl(0x0000, 0, 0);
+                    myFtdiDevice.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
+                    myFtdiDevice.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_NONE, 0, 0);
                     myFtdiDevice.SetLatency(100);
                     myFtdiDevice.SetTimeouts(500, 500);
                     // Write the the characters to the device
@@ -1005,8 +1005,8 @@ namespace CrimpControlSoftware
                 if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     myFtdiDevice.SetBaudRate(baudrate);
-                    myFtdiDevice.SetDataCharacteristics(8, 0, 0);
-                    myFtdiDevice.SetFlowControl(0x0000, 0, 0);
+                    myFtdiDevice.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
+                    myFtdiDevice.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_NONE, 0, 0);
                     myFtdiDevice.SetTimeouts(500, 500);
                     // Write the the characters to the device
                     UInt32 numBytesWritten = 0;
@@ -1084,8 +1084,8 @@ namespace CrimpControlSoftware
                 if (Array.Find(ftdiDeviceList, d => d.SerialNumber == "USB_2.3.0.0").Type == FTDI.FT_DEVICE.FT_DEVICE_232R)
                 {
                     myFtdiDevice.SetBaudRate(baudrate);
-                    myFtdiDevice.SetDataCharacteristics(8, 0, 0);
-                    myFtdiDevice.SetFlowControl(0x0000, 0, 0);
+                    myFtdiDevice.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
+                    myFtdiDevice.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_NONE, 0, 0);
                     myFtdiDevice.SetLatency(100);
                     myFtdiDevice.SetTimeouts(500, 500);
                     // Write the the characters to the device
@@ -1160,10 +1160,10 @@ namespace CrimpControlSoftware
                 myFtdiDevice.SetBaudRate(baudrate);
 
                 // Set data characteristics - Data bits, Stop bits, Parity
-                myFtdiDevice.SetDataCharacteristics(8, 0, 0);
+                myFtdiDevice.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
 
                 // Set flow control - no flow control
-                myFtdiDevice.SetFlowControl(0x0000, 0, 0);
+                myFtdiDevice.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_NONE, 0, 0);
 
                 // A 10 ms latency timer here, where the read functions use 100.
                 myFtdiDevice.SetLatency(10);
@@ -1405,10 +1405,10 @@ namespace CrimpControlSoftware
                 myFtdiDevice.SetBaudRate(baudrate);
 
                 // Set data characteristics - Data bits, Stop bits, Parity
-                myFtdiDevice.SetDataCharacteristics(8, 0, 0);
+                myFtdiDevice.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
 
                 // Set flow control - no flow control
-                myFtdiDevice.SetFlowControl(0x0000, 0, 0);
+                myFtdiDevice.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_NONE, 0, 0);
 
                 myFtdiDevice.SetTimeouts(500, 500);
 
@@ -1507,10 +1507,10 @@ namespace CrimpControlSoftware
                 myFtdiDevice.SetBaudRate(baudrate);
 
                 // Set data characteristics - Data bits, Stop bits, Parity
-                myFtdiDevice.SetDataCharacteristics(8, 0, 0);
+                myFtdiDevice.SetDataCharacteristics(FTDI.FT_DATA_BITS.FT_BITS_8, FTDI.FT_STOP_BITS.FT_STOP_BITS_1, FTDI.FT_PARITY.FT_PARITY_NONE);
 
                 // Set flow control - no flow control
-                myFtdiDevice.SetFlowControl(0x0000, 0, 0);
+                myFtdiDevice.SetFlowControl(FTDI.FT_FLOW_CONTROL.FT_FLOW_NONE, 0, 0);
 
                 myFtdiDevice.SetTimeouts(500, 500);
 
