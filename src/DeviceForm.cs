@@ -828,7 +828,7 @@ namespace CrimpControlSoftware
                     System.Threading.Thread.Sleep(1000);
                     counter++;
                     // The fraction runs 0.1 to 1.0 and is shown together with the elapsed seconds.
-                    single.dlgProgress.ShowProgress((double)counter / 10.0, counter.ToString() + " sec.");
+                    single.dlgProgress.ShowProgress(counter / 10.0, counter.ToString() + " sec.");
                 }
             }
             finally
@@ -1289,7 +1289,7 @@ namespace CrimpControlSoftware
                 {
                     foreach (var subControl in panelControl.Controls)
                     {
-                        Button b = (Control)subControl as Button;
+                        Button b = subControl as Button;
                         if (b != null)
                         {
                             b.BackColor = Color.FromArgb(204, 0, 0);
@@ -1468,7 +1468,6 @@ namespace CrimpControlSoftware
             string fullfilename = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName) + "\\ControlSettings.xml";
             if (!new FileInfo(fullfilename).Exists)
             {
-                this.controlSettings = new ControlSettingsCollection();
                 // When the file is missing, it is created empty first and then loaded from that
                 // empty stream.
                 FileStream fs = new FileStream(fullfilename, FileMode.CreateNew);
@@ -1477,7 +1476,6 @@ namespace CrimpControlSoftware
             }
             else
             {
-                this.controlSettings = new ControlSettingsCollection();
                 FileStream fs = new FileStream(fullfilename, FileMode.OpenOrCreate);
                 this.controlSettings = ControlSettingsCollection.LoadFromXML(fs);
                 fs.Close();

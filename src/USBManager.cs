@@ -231,7 +231,7 @@ namespace CrimpControlSoftware
                 return (-1);
             }
 
-            FTDI.FT_DEVICE_INFO_NODE[] ftdiDeviceList = new FTDI.FT_DEVICE_INFO_NODE[(int)numDevices];
+            FTDI.FT_DEVICE_INFO_NODE[] ftdiDeviceList = new FTDI.FT_DEVICE_INFO_NODE[numDevices];
             // Populate our device list
             ftStatus = myFtdiDevice.GetDeviceList(ftdiDeviceList);
 
@@ -1205,7 +1205,7 @@ namespace CrimpControlSoftware
                     for (int i = 0; i < strToWrite.Length; i++)
                     {
                         System.Threading.Thread.Sleep(30);
-                        if (myFtdiDevice.Write("" + strToWrite.Substring(i, 1), 1, ref numBytesWritten) != FTDI.FT_STATUS.FT_OK)
+                        if (myFtdiDevice.Write(strToWrite.Substring(i, 1), 1, ref numBytesWritten) != FTDI.FT_STATUS.FT_OK)
                         {
                             myFtdiDevice.Close();
                             return false;

@@ -177,7 +177,7 @@ namespace CrimpControlSoftware
                 Thread.Sleep(100);
 
                 // Put the CBUS in BITBANG MODE - OUTPUT SUPPORT FOR CBUS LINES 0-3 ON FT232R
-                ftStatus = myFtdiDevice.SetBitMode(0xFF, (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
+                ftStatus = myFtdiDevice.SetBitMode(0xFF, FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
 
                 // Check status
                 if (ftStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
@@ -191,7 +191,7 @@ namespace CrimpControlSoftware
                 Thread.Sleep(100);
 
                 // Set the "FPGA"    pin high
-                ftStatus = myFtdiDevice.SetBitMode(0xF2, (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
+                ftStatus = myFtdiDevice.SetBitMode(0xF2, FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
 
                 // Check status
                 if (ftStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
@@ -202,7 +202,7 @@ namespace CrimpControlSoftware
                 Thread.Sleep(100);
 
                 // Set the "CLOCK"   pin high
-                ftStatus = myFtdiDevice.SetBitMode(0xF0, (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
+                ftStatus = myFtdiDevice.SetBitMode(0xF0, FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
 
                 // Check status 
                 if (ftStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
@@ -413,7 +413,7 @@ namespace CrimpControlSoftware
                     for (j = 0; j < 10000; j++) ;
 
                 // Put the CBUS in BITBANG MODE - OUTPUT SUPPORT FOR CBUS LINES 0-3 ON FT232R
-                ftStatus = myFtdiDevice.SetBitMode(0xFF, (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
+                ftStatus = myFtdiDevice.SetBitMode(0xFF, FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
 
                 // Check status
                 if (ftStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
@@ -429,7 +429,7 @@ namespace CrimpControlSoftware
                     for (j = 0; j < 10000; j++) ;
 
                 // Set the "FPGA"    pin high
-                ftStatus = myFtdiDevice.SetBitMode(0xF8, (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
+                ftStatus = myFtdiDevice.SetBitMode(0xF8, FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
 
                 // Check status
                 if (ftStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
@@ -443,7 +443,7 @@ namespace CrimpControlSoftware
                     for (j = 0; j < 10000; j++) ;
 
                 // Set the "CLOCK"   pin high
-                ftStatus = myFtdiDevice.SetBitMode(0xF0, (byte)FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
+                ftStatus = myFtdiDevice.SetBitMode(0xF0, FTD2XX_NET.FTDI.FT_BIT_MODES.FT_BIT_MODE_CBUS_BITBANG);
 
                 // Check status 
                 if (ftStatus != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)

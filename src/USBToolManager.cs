@@ -148,7 +148,6 @@ namespace CrimpControlSoftware
         /// </summary>
         public static string HID_WriteRead(string value)
         {
-            Encoding enc = System.Text.Encoding.GetEncoding("iso-8859-1");
             String retstr = "";
             
             if (mDevice.IsConnected)
@@ -203,8 +202,6 @@ namespace CrimpControlSoftware
             retstr = "";
             int index = 0;
 
-            Encoding enc = System.Text.Encoding.GetEncoding("iso-8859-1");
-
             // Reads nbdata bytes in 64-byte reports; for example nbdata = 127 gives nbFor = 1 and
             // rest = 63, so two transactions are made.
             int nbFor = nbdata / 64;                    //nombre d'itération par 64 caractères
@@ -224,7 +221,7 @@ namespace CrimpControlSoftware
                 if (cmd == 'I')
                     data = new byte[2] { (byte)cmd, i };
                 else
-                    data = new byte[2] { (byte)cmd, (byte)(i + (byte)'0' + 1) };
+                    data = new byte[2] { (byte)cmd, (byte)(i + '0' + 1) };
 
                 if (mDevice.TransactionUSB(ref data) == 1)    
                 {
@@ -1634,8 +1631,7 @@ namespace CrimpControlSoftware
 
             if (returnString != null)
             {
-                SettingsClass settings = new SettingsClass();
-                    settings = SettingsClass.SettingsFromString(returnString);
+                SettingsClass settings = SettingsClass.SettingsFromString(returnString);
                 return settings;
             }
             else
